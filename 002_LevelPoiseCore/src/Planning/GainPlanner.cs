@@ -387,7 +387,7 @@ public static class GainPlanner
                     plan = groups[i].Evaluate(gain).Tracks[0];
                     return plan.PlannedTruePeakDbtp - ceiling;
                 });
-            return plan!.Value.GainDb != 0 ? plan.Value : plan.Value with { Note = PlanNote.Silent };
+            return plan!.GainDb != 0 ? plan : plan with { Note = PlanNote.Silent };
         }
     }
 
@@ -455,8 +455,8 @@ public static class GainPlanner
         private (TrackPlan Plan, LoudnessMeter Meter) EvaluateTrack(int index, double gainDb)
         {
             var track = tracks[index];
-            // LUFS mode measures gain alone, without a limiter.
-            if (settings.Mode == NormalizeMode.Lufs)
+            // True-peak mode measures gain alone, without a limiter.
+            if (settings.Mode == NormalizeMode.TruePeak)
             {
                 var meter = Measure(track, gainDb, null).Meter;
                 return (ToPlan(gainDb, null, 0, meter), meter);
