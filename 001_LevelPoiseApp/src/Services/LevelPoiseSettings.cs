@@ -15,7 +15,7 @@ public sealed record LevelPoiseSettings
     /// The initializers supply values for properties missing from the JSON. Clamped repairs values
     /// that are present but out of range.
     /// </summary>
-    public NormalizeMode Mode { get; init; } = NormalizeMode.MatchToReference;
+    public NormalizeMode Mode { get; init; } = NormalizeMode.Lufs;
 
     public MatchScope Scope { get; init; } = MatchScope.Album;
 
@@ -48,7 +48,7 @@ public sealed record LevelPoiseSettings
     /// </summary>
     public LevelPoiseSettings Clamped() => this with
     {
-        Mode = Enum.IsDefined(Mode) ? Mode : NormalizeMode.MatchToReference,
+        Mode = Enum.IsDefined(Mode) ? Mode : NormalizeMode.Lufs,
         Scope = Enum.IsDefined(Scope) ? Scope : MatchScope.Album,
         MaxReductionDb = SliderValue(MaxReductionDb, 0.1, 10, 3),
         CeilingDbtp = SliderValue(CeilingDbtp, -3, 0, -0.1),

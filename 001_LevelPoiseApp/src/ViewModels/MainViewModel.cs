@@ -307,11 +307,11 @@ public sealed partial class MainViewModel : ObservableObject
             _plan = plan;
             _planSettings = settings;
             ExportCommand.NotifyCanExecuteChanged();
-            // A null album means per-track matching. In peak-output mode the album gain is
+            // A null album means per-track matching. In true-peak mode the album gain is
             // reported instead of loudness.
             StatusMessage = plan.Album is null
                 ? LocalizationService.L("Status_Calculated")
-                : settings.Mode == NormalizeMode.PeakOutput
+                : settings.Mode == NormalizeMode.TruePeak
                     ? LocalizationService.L(
                         "Status_CalculatedAlbumPeakFormat",
                         DisplayText.Gain(plan.Album.GainDb),
