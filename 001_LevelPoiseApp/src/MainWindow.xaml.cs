@@ -105,6 +105,18 @@ public partial class MainWindow : Window
     MainViewModel? ViewModel => DataContext as MainViewModel;
 
     /// <summary>
+    /// Files and folders dropped anywhere on the window are loaded, unless a job is running.
+    /// </summary>
+    void OnDrop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths
+            && ViewModel?.LoadDroppedPathsCommand is { } load && load.CanExecute(paths))
+        {
+            load.Execute(paths);
+        }
+    }
+
+    /// <summary>
     /// Closes the window through the ordinary close request, so the running-job refusal applies
     /// to it as well.
     /// </summary>
