@@ -40,15 +40,14 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void DroppedFoldersGiveTheirTopLevelAudioFiles()
     {
-        var folder = Directory.CreateDirectory(Path.Combine(_audio.Folder, "album")).FullName;
-        var empty = Directory.CreateDirectory(Path.Combine(_audio.Folder, "empty")).FullName;
-        foreach (var name in new[] { "a.WAV", "b.flac", "notes.txt", "sub/c.wav", "empty/cover.jpg" })
+        var folder = Path.Combine(_audio.Folder, "album");
+        var empty = Path.Combine(_audio.Folder, "empty");
+        foreach (var file in new[] { "album/a.WAV", "album/b.flac", "album/notes.txt", "album/sub/c.wav", "empty/cover.jpg" })
         {
-            var path = Path.Combine(name.Contains('/') || name.StartsWith("empty") ? _audio.Folder : folder, name);
+            var path = Path.Combine(_audio.Folder, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "");
         }
-        Directory.Move(Path.Combine(_audio.Folder, "sub"), Path.Combine(folder, "sub"));
         var missing = Path.Combine(_audio.Folder, "missing.wav");
 
         var dropped = DroppedPaths.Expand([folder, empty, missing], AudioFormats.InputExtensions);
@@ -142,7 +141,7 @@ public sealed class JobTests : IDisposable
 
         var written = AudioProbe.Probe(TestAudio.Ffprobe, output, CancellationToken.None);
         Assert.Equal(format, written.Format);
-        Assert.Equal(AudioFormats.OutputKind(track.Audio.Source, format), written.BitsPerSample == 24 ? SampleKind.Int24 : SampleKind.Int16);
+        Assert.Equal((SampleKind.Int24, 24, false), (AudioFormats.OutputKind(track.Audio.Source, format), written.BitsPerSample, written.IsFloat));
         Assert.Equal(plan.PlannedLufs, result.Measured.IntegratedLufs, 0.05);
         Assert.True(result.Measured.TruePeakDbtp <= settings.CeilingDbtp);
         Assert.Null(result.TagError);
