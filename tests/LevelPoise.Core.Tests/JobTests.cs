@@ -120,7 +120,7 @@ public sealed class JobTests : IDisposable
     [InlineData(AudioFormat.Alac)]
     public void ExportWritesThePlannedTrackWithItsTags(AudioFormat format)
     {
-        var source = _audio.Make("pink.flac", "anoisesrc=color=pink:amplitude=0.5:sample_rate=48000:duration=4:seed=7",
+        var source = _audio.Make("pink.flac", TestAudio.PinkNoise,
             "-ac", "2", "-sample_fmt", "s32", "-bits_per_raw_sample", "24");
         var cover = _audio.Make("cover.png", "color=c=red:s=8x8", "-frames:v", "1");
         using (var tagged = TagLib.File.Create(source))

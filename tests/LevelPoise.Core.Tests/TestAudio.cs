@@ -27,9 +27,10 @@ public sealed class TestAudio : IDisposable
     public string Sine(string name = "sine.wav", int seconds = 4) =>
         Make(name, $"sine=frequency=997:sample_rate=48000:duration={seconds}", "-af", "volume=0.8,pan=stereo|c0=c0|c1=c0", "-c:a", "pcm_s24le");
 
-    /// <summary>A loud stereo 24-bit pink noise, whose true peak sits well above its loudness.</summary>
-    public string Pink(string name = "pink.wav") =>
-        Make(name, "anoisesrc=color=pink:amplitude=0.5:sample_rate=48000:duration=4:seed=7", "-ac", "2", "-c:a", "pcm_s24le");
+    /// <summary>A loud pink noise, whose true peak sits well above its loudness.</summary>
+    public const string PinkNoise = "anoisesrc=color=pink:amplitude=0.5:sample_rate=48000:duration=4:seed=7";
+
+    public string Pink(string name = "pink.wav") => Make(name, PinkNoise, "-ac", "2", "-c:a", "pcm_s24le");
 
     public SourceTrack Load(string path) =>
         SourceTrack.Load(Ffmpeg, Ffprobe, path, Workspace, null, CancellationToken.None);
