@@ -378,9 +378,9 @@ public sealed class LoudnessMeter
         double K = Math.Tan(Math.PI * f0 / sampleRate);
         double a0 = 1.0 + K / q + K * K;
 
-        double b0 = 1.0 / a0;
-        double b1 = -2.0 / a0;
-        double b2 = 1.0 / a0;
+        double b0 = 1.0;
+        double b1 = -2.0;
+        double b2 = 1.0;
 
         double a1 = 2.0 * (K * K - 1.0) / a0;
         double a2 = (1.0 - K / q + K * K) / a0;
