@@ -11,7 +11,7 @@ namespace LevelPoise.Core.Audio;
 public static class AudioEncoder
 {
     private static readonly string Bits24Argument =
-        24.ToString(
+        LevelPoiseConstants.Pcm.Bits24.ToString(
             System.Globalization.CultureInfo.InvariantCulture);
 
     public static void Encode(

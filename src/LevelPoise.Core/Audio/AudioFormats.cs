@@ -81,8 +81,8 @@ public static class AudioFormats
         // most 24 bits. 8-bit sources widen to 16.
         return source.BitsPerSample switch
         {
-            <= 16 => SampleKind.Int16,
-            <= 24 => SampleKind.Int24,
+            <= LevelPoiseConstants.Pcm.Bits16 => SampleKind.Int16,
+            <= LevelPoiseConstants.Pcm.Bits24 => SampleKind.Int24,
             _ => wave ? SampleKind.Int32 : SampleKind.Int24,
         };
     }

@@ -133,7 +133,7 @@ public sealed class SampleReader : IDisposable
     /// Rounds 65536 down to whole frames: 6 channels gives 65532 samples.
     /// </summary>
     public static int ChunkSamplesFor(int channels)
-        => 65536 / channels * channels;
+        => LevelPoiseConstants.Streaming.ChunkSamples / channels * channels;
 
     internal SampleReader(string path)
     {

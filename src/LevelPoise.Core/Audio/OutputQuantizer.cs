@@ -6,7 +6,7 @@ public sealed class OutputQuantizer(SampleKind kind)
     /// <summary>
     /// Only 16-bit output is dithered. The fixed seed makes repeated runs produce identical files.
     /// </summary>
-    private readonly TpdfDither? _dither = kind == SampleKind.Int16 ? new TpdfDither(0x4C65_7665_6C50_6F69) : null;
+    private readonly TpdfDither? _dither = kind == SampleKind.Int16 ? new TpdfDither(LevelPoiseConstants.Dither.Seed) : null;
 
     public short ToInt16(float sample)
     {
@@ -17,10 +17,10 @@ public sealed class OutputQuantizer(SampleKind kind)
 
         // Next() is roughly in (-1, 1), so this noise spans about plus or minus one 16-bit step,
         // i.e. 1/32768.
-        var stepNoise = (float)(_dither.Next() / FullScale(16));
+        var stepNoise = (float)(_dither.Next() / FullScale(LevelPoiseConstants.Pcm.Bits16));
         // Samples already exactly on a 16-bit step, such as 0 or 0.5, stay undithered so exact
         // values remain exact.
-        return PcmQuantizer.ToInt16(IsOnStep(sample, 16) ? sample : sample + stepNoise);
+        return PcmQuantizer.ToInt16(IsOnStep(sample, LevelPoiseConstants.Pcm.Bits16) ? sample : sample + stepNoise);
     }
 
     public int ToInt24(float sample) => PcmQuantizer.ToInt24(sample);
@@ -38,19 +38,19 @@ public sealed class OutputQuantizer(SampleKind kind)
             case SampleKind.Int16:
                 for (var i = 0; i < samples.Length; i++)
                 {
-                    samples[i] = FromInteger(ToInt16(samples[i]), 16);
+                    samples[i] = FromInteger(ToInt16(samples[i]), LevelPoiseConstants.Pcm.Bits16);
                 }
                 break;
             case SampleKind.Int24:
                 for (var i = 0; i < samples.Length; i++)
                 {
-                    samples[i] = FromInteger(ToInt24(samples[i]), 24);
+                    samples[i] = FromInteger(ToInt24(samples[i]), LevelPoiseConstants.Pcm.Bits24);
                 }
                 break;
             case SampleKind.Int32:
                 for (var i = 0; i < samples.Length; i++)
                 {
-                    samples[i] = FromInteger(ToInt32(samples[i]), 32);
+                    samples[i] = FromInteger(ToInt32(samples[i]), LevelPoiseConstants.Pcm.Bits32);
                 }
                 break;
             case SampleKind.Float32:
@@ -64,9 +64,9 @@ public sealed class OutputQuantizer(SampleKind kind)
 
     public static double StepNear(SampleKind kind, double amplitude) => kind switch
     {
-        SampleKind.Int16 => 1 / FullScale(16),
-        SampleKind.Int24 => 1 / FullScale(24),
-        SampleKind.Int32 => 1 / FullScale(32),
+        SampleKind.Int16 => 1 / FullScale(LevelPoiseConstants.Pcm.Bits16),
+        SampleKind.Int24 => 1 / FullScale(LevelPoiseConstants.Pcm.Bits24),
+        SampleKind.Int32 => 1 / FullScale(LevelPoiseConstants.Pcm.Bits32),
         SampleKind.Float32 => float.BitIncrement((float)amplitude) - (float)amplitude,
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
     };
@@ -79,12 +79,12 @@ public sealed class OutputQuantizer(SampleKind kind)
     public static double MaxSampleError(SampleKind kind)
     {
         var float32Rounding = float.BitIncrement(1) - 1;
-        var intermediateFloat = 3 * float32Rounding / 2;
+        var intermediateFloat = LevelPoiseConstants.Planning.FloatRoundingsPerSample * float32Rounding / 2;
         return kind switch
         {
-            SampleKind.Int16 => 1.5 / FullScale(16) + intermediateFloat,
-            SampleKind.Int24 => 0.5 / FullScale(24) + intermediateFloat,
-            SampleKind.Int32 => 0.5 / FullScale(32) + intermediateFloat,
+            SampleKind.Int16 => 1.5 / FullScale(LevelPoiseConstants.Pcm.Bits16) + intermediateFloat,
+            SampleKind.Int24 => 0.5 / FullScale(LevelPoiseConstants.Pcm.Bits24) + intermediateFloat,
+            SampleKind.Int32 => 0.5 / FullScale(LevelPoiseConstants.Pcm.Bits32) + intermediateFloat,
             SampleKind.Float32 => intermediateFloat,
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
         };

@@ -2,11 +2,11 @@ namespace LevelPoise.Core.Audio;
 
 public static class PcmQuantizer
 {
-    public static short ToInt16(float sample) => (short)Quantize(sample, 16);
+    public static short ToInt16(float sample) => (short)Quantize(sample, LevelPoiseConstants.Pcm.Bits16);
 
-    public static int ToInt24(float sample) => (int)Quantize(sample, 24);
+    public static int ToInt24(float sample) => (int)Quantize(sample, LevelPoiseConstants.Pcm.Bits24);
 
-    public static int ToInt32(float sample) => (int)Quantize(sample, 32);
+    public static int ToInt32(float sample) => (int)Quantize(sample, LevelPoiseConstants.Pcm.Bits32);
 
     private static long FullScale(int bits) => 1L << (bits - 1);
 

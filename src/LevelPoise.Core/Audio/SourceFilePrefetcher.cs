@@ -6,7 +6,7 @@ namespace LevelPoise.Core.Audio;
 /// prefetch reads from the volume at a time.
 public sealed class SourceFilePrefetcher
 {
-    private const int ChunkBytes = 4 * 1024 * 1024;
+    private const int ChunkBytes = LevelPoiseConstants.Streaming.PrefetchBufferBytes;
 
     private readonly Lock _gate = new();
 

@@ -5,5 +5,5 @@ public sealed record SourceInfo(AudioFormat Format, int SampleRate, int Channels
     /// <summary>
     /// DSD sources decode at a fixed rate, so their decoded rate differs from the probed rate.
     /// </summary>
-    public int DecodedSampleRate => Format == AudioFormat.Dsd ? 176_400 : SampleRate;
+    public int DecodedSampleRate => Format == AudioFormat.Dsd ? LevelPoiseConstants.Dsd.DecodedSampleRate : SampleRate;
 }

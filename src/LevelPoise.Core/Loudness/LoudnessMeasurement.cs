@@ -71,7 +71,7 @@ public static class LoudnessMeasurement
         var meter = new LoudnessMeter(sampleRate, channels);
         // Buffers pass between the two stages, never reallocated: up to 4 queued, one being read
         // into, one being metered, hence Depth + 2 = 6.
-        const int Depth = 4;
+        const int Depth = LevelPoiseConstants.Streaming.MeasureQueueChunks;
 
         // Linked so a failure can stop the reader without cancelling the caller's token.
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

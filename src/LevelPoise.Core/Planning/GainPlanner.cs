@@ -105,7 +105,7 @@ public static class GainPlanner
             // Every candidate gain is clamped to CapGain. That keeps the exact == CapGain tests
             // below valid.
             var gain = Math.Min(FirstGain(cap), CapGain);
-            for (var attempt = 0; attempt < 40; attempt++)
+            for (var attempt = 0; attempt < LevelPoiseConstants.Planning.MaxGainSteps; attempt++)
             {
                 var result = Group.Evaluate(gain);
                 if (gain == CapGain)
@@ -174,9 +174,9 @@ public static class GainPlanner
     /// target near a boundary.
     /// </summary>
     private static bool IsAligned(double lufs, double target) =>
-        Math.Abs(lufs - target) <= 0.01 && Displayed(lufs) == Displayed(target);
+        Math.Abs(lufs - target) <= LevelPoiseConstants.Planning.LufsTolerance && Displayed(lufs) == Displayed(target);
 
-    private static string Displayed(double lufs) => lufs.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
+    private static string Displayed(double lufs) => lufs.ToString(LevelPoiseConstants.Display.LoudnessFormat, CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Largest frames×channels first, with load balancing, so the longest jobs do not start last
@@ -237,7 +237,7 @@ public static class GainPlanner
             capGains[i] = MaxReductionGain(tracks[i], originals[i].TruePeakDbtp, settings);
         }
 
-        var loudest = new GainPlanner.GroupResult?[tracks.Count];
+        var loudest = new GroupResult?[tracks.Count];
         int[] candidates;
         do
         {
@@ -399,7 +399,7 @@ public static class GainPlanner
     private static double LowerUntilUnderCeiling(double start, double minimumStep, Func<double, double> overAt)
     {
         var gain = start;
-        for (var attempt = 0; attempt < 40; attempt++)
+        for (var attempt = 0; attempt < LevelPoiseConstants.Planning.MaxGainSteps; attempt++)
         {
             var over = overAt(gain);
             if (over <= 0)
@@ -461,11 +461,11 @@ public static class GainPlanner
                 var meter = Measure(track, gainDb, null).Meter;
                 return (ToPlan(gainDb, null, 0, meter), meter);
             }
-            var step = GainPlanner.QuantizationStepDb(track.OutputKind, settings.CeilingDbtp);
+            var step = QuantizationStepDb(track.OutputKind, settings.CeilingDbtp);
             var limiterCeiling = _limiterCeilings[index];
             // Up to 11 tries: the measured output true peak can exceed the limiter ceiling, so the
             // ceiling is lowered by the overshoot, at least one step.
-            for (var attempt = 0; attempt <= 10; attempt++)
+            for (var attempt = 0; attempt <= LevelPoiseConstants.Planning.MaxCeilingRetries; attempt++)
             {
                 var limiter = new LimiterSettings(limiterCeiling, settings.LookaheadMilliseconds, settings.ReleaseMilliseconds);
                 var (meter, maxReduction) = Measure(track, gainDb, limiter);
