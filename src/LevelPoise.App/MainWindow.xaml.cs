@@ -95,9 +95,9 @@ public partial class MainWindow : Window
             {
                 yield return header;
             }
-            foreach (var header2 in FindHeaders(child))
+            foreach (var nestedHeader in FindHeaders(child))
             {
-                yield return header2;
+                yield return nestedHeader;
             }
         }
     }

@@ -553,8 +553,8 @@ public sealed class LoudnessMeter
 
     /// <summary>
     /// 4x polyphase FIR, 12-taps per phase.
-    /// st.TpBuffer holds the last 11 samples of the prevous chunk. We prepend them to the input so every
-    /// inpout sample gets its full left context.
+    /// st.TpBuffer holds the last 11 samples of the previous chunk. We prepend them to the input so every
+    /// input sample gets its full left context.
     /// </summary>
     private static unsafe void CalculateChannelTruePeak(ReadOnlySpan<float> input, ChannelState st)
     {
@@ -581,16 +581,16 @@ public sealed class LoudnessMeter
             // earlier chunks.
             if (TruePeakFilter.IsVectorized)
             {
-                int womp = TruePeakFilter.VectorLanes;
+                int lanes = TruePeakFilter.VectorLanes;
                 var maxVec = Vector256.Create(peak);
 
-                for (; j + womp <= num; j += womp)
+                for (; j + lanes <= num; j += lanes)
                     maxVec = Vector256.Max(
                         maxVec,
                         TruePeakFilter.PeakVector(basePtr + j)
                     );
 
-                for (int l = 0; l < womp; l++)
+                for (int l = 0; l < lanes; l++)
                     if (maxVec[l] > peak)
                         peak = maxVec[l];
             }
