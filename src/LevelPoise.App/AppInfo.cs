@@ -44,7 +44,7 @@ public static class AppInfo
 
         // The smallest frame at least 128 pixels wide; failing that, the largest frame.
         var frame = decoder.Frames
-            .Where(candidate => candidate.PixelWidth >= 128)
+            .Where(candidate => candidate.PixelWidth >= AppConstants.Icon.ScreenFrameSide)
             .MinBy(candidate => candidate.PixelWidth)
             ?? decoder.Frames.MaxBy(candidate => candidate.PixelWidth);
         // The icon must contain at least one frame. Freezing makes the image immutable and usable

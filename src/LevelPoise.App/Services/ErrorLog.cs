@@ -84,7 +84,7 @@ public static class ErrorLog
         FileInfo file = new(path);
         // The cap is 1,048,576 bytes. A file just under it still takes the next entry, so the log
         // can exceed the cap by one entry.
-        if (file.Exists && file.Length > 1024L * 1024)
+        if (file.Exists && file.Length > AppConstants.ErrorLog.MaxBytes)
         {
             file.MoveTo(LevelPoisePaths.ErrorLogBackupFilePath, overwrite: true);
         }

@@ -19,13 +19,13 @@ public sealed record LevelPoiseSettings
 
     public MatchScope Scope { get; init; } = MatchScope.Album;
 
-    public double MaxReductionDb { get; init; } = 3;
+    public double MaxReductionDb { get; init; } = AppConstants.Settings.MaxReductionDbDefault;
 
-    public double CeilingDbtp { get; init; } = -0.1;
+    public double CeilingDbtp { get; init; } = AppConstants.Settings.CeilingDbtpDefault;
 
-    public double LookaheadMilliseconds { get; init; } = 10;
+    public double LookaheadMilliseconds { get; init; } = AppConstants.Settings.LookaheadMillisecondsDefault;
 
-    public double ReleaseMilliseconds { get; init; } = 50;
+    public double ReleaseMilliseconds { get; init; } = AppConstants.Settings.ReleaseMillisecondsDefault;
 
     public AudioFormat OutputFormat { get; init; } = AudioFormat.Flac;
 
@@ -50,12 +50,24 @@ public sealed record LevelPoiseSettings
     {
         Mode = Enum.IsDefined(Mode) ? Mode : NormalizeMode.Lufs,
         Scope = Enum.IsDefined(Scope) ? Scope : MatchScope.Album,
-        MaxReductionDb = SliderValue(MaxReductionDb, 0.1, 10, 3),
-        CeilingDbtp = SliderValue(CeilingDbtp, -3, 0, -0.1),
-        LookaheadMilliseconds = SliderValue(LookaheadMilliseconds, 0.1, 20, 10),
+        MaxReductionDb = SliderValue(
+            MaxReductionDb,
+            AppConstants.Settings.MaxReductionDbMin,
+            AppConstants.Settings.MaxReductionDbMax,
+            AppConstants.Settings.MaxReductionDbDefault),
+        CeilingDbtp = SliderValue(
+            CeilingDbtp,
+            AppConstants.Settings.CeilingDbtpMin,
+            AppConstants.Settings.CeilingDbtpMax,
+            AppConstants.Settings.CeilingDbtpDefault),
+        LookaheadMilliseconds = SliderValue(
+            LookaheadMilliseconds,
+            AppConstants.Settings.LookaheadMillisecondsMin,
+            AppConstants.Settings.LookaheadMillisecondsMax,
+            AppConstants.Settings.LookaheadMillisecondsDefault),
         ReleaseMilliseconds = double.IsFinite(ReleaseMilliseconds) && ReleaseMilliseconds > 0
             ? ReleaseMilliseconds
-            : 50,
+            : AppConstants.Settings.ReleaseMillisecondsDefault,
         OutputFormat = AudioFormats.OutputFormats.Contains(OutputFormat)
             ? OutputFormat
             : AudioFormat.Flac,
@@ -78,6 +90,6 @@ public sealed record LevelPoiseSettings
 
         // Rounding after the clamp stays in range because both bounds are multiples of 0.1. For
         // example, 3.14 becomes 3.1, and 12 with a range of 0.1 to 10 becomes 10.
-        return Math.Round(Math.Clamp(value, min, max), 1);
+        return Math.Round(Math.Clamp(value, min, max), AppConstants.Settings.SliderDecimals);
     }
 }

@@ -603,9 +603,9 @@ public sealed partial class MainViewModel : ObservableObject
         return new PlanSettings(
             Mode,
             Scope,
-            Math.Round(MaxReductionDb, 1),
-            Math.Round(CeilingDbtp, 1),
-            Math.Round(LookaheadMilliseconds, 1),
+            Math.Round(MaxReductionDb, AppConstants.Settings.SliderDecimals),
+            Math.Round(CeilingDbtp, AppConstants.Settings.SliderDecimals),
+            Math.Round(LookaheadMilliseconds, AppConstants.Settings.SliderDecimals),
             ReleaseMilliseconds);
     }
 

@@ -131,8 +131,8 @@ public sealed partial class TrackViewModel : ObservableObject, IDisposable
         if (source.Format == AudioFormat.Dsd)
         {
             // DSD is named by its bit rate as a multiple of 44.1 kHz.
-            long hertz64 = (long)source.SampleRate * source.BitsPerSample;
-            return DisplayText.Format("{0}{1}", format, hertz64 / 44100);
+            long bitRate = (long)source.SampleRate * source.BitsPerSample;
+            return DisplayText.Format("{0}{1}", format, bitRate / AppConstants.Symbols.DsdBaseSampleRate);
         }
 
         // For example, 24-bit at 96,000 Hz shows "24bit 96kHz", and 44,100 Hz shows "44.1kHz".
@@ -140,6 +140,6 @@ public sealed partial class TrackViewModel : ObservableObject, IDisposable
             source.IsFloat ? "{0} {1}bit float {2:0.#}kHz" : "{0} {1}bit {2:0.#}kHz",
             format,
             source.BitsPerSample,
-            source.SampleRate / 1000.0);
+            source.SampleRate / AppConstants.Symbols.HertzPerKilohertz);
     }
 }
