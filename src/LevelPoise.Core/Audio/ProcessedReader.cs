@@ -65,15 +65,15 @@ public sealed class ProcessedReader : IDisposable
     private bool Refill()
     {
         _pendingStart = 0;
-        var frames = _source.Read(_input);
-        if (frames == 0)
+        var samples = _source.Read(_input);
+        if (samples == 0)
         {
             _finished = true;
             _pendingCount = _limiter?.Flush(_pending) ?? 0;
             return _pendingCount > 0;
         }
 
-        var input = _input.AsSpan(0, frames);
+        var input = _input.AsSpan(0, samples);
         for (var i = 0; i < input.Length; i++)
         {
             input[i] = (float)(input[i] * _gain);
@@ -82,7 +82,7 @@ public sealed class ProcessedReader : IDisposable
         if (_limiter is null)
         {
             input.CopyTo(_pending);
-            _pendingCount = frames;
+            _pendingCount = samples;
         }
         else
         {

@@ -73,14 +73,14 @@ public sealed class TruePeakLimiter
         int r = 2 * _boxLength - 1;
         // The delay covers the smoothing span plus the 11-tap FIR, so a gain drop reaches full
         // depth before the frame that needed it leaves. In the example above that is 249 frames.
-        _delay = r - 1 + 11;
+        _delay = r - 1 + TruePeakFilter.History;
         _leadIn = r - 1;
 
         _fir = new double[channels][];
         _channelPeaks = new double[channels][];
         for (int c = 0; c < channels; c++)
         {
-            _fir[c] = new double[11];
+            _fir[c] = new double[TruePeakFilter.History];
             _channelPeaks[c] = Array.Empty<double>();
         }
         _delayLine = new float[(_delay + 1) * channels];
@@ -211,14 +211,13 @@ public sealed class TruePeakLimiter
         {
             _required = new double[frames];
         }
-        const int Taps = 11;
         for (int ch = 0; ch < _channels; ch++)
         {
             // Layout is 11 samples carried from the last chunk, then this chunk. The buffer only
             // grows.
-            if (_fir[ch].Length < Taps + frames)
+            if (_fir[ch].Length < TruePeakFilter.History + frames)
             {
-                Array.Resize(ref _fir[ch], Taps + frames);
+                Array.Resize(ref _fir[ch], TruePeakFilter.History + frames);
             }
             if (_channelPeaks[ch].Length < frames)
             {
@@ -227,7 +226,7 @@ public sealed class TruePeakLimiter
             var buf = _fir[ch];
             for (int f = 0; f < frames; f++)
             {
-                buf[Taps + f] = input[f * _channels + ch];
+                buf[TruePeakFilter.History + f] = input[f * _channels + ch];
             }
         }
 
@@ -277,8 +276,8 @@ public sealed class TruePeakLimiter
             Buffer.MemoryCopy(
                 b + frames,
                 b,
-                11 * sizeof(double),
-                11 * sizeof(double));
+                TruePeakFilter.History * sizeof(double),
+                TruePeakFilter.History * sizeof(double));
         }
     }
 

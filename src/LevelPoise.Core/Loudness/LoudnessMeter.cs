@@ -513,7 +513,7 @@ public sealed class LoudnessMeter
     {
         // LRA uses 3 s blocks on the 100 ms step, then the absolute gate, then a relative gate 20
         // LU below the mean power.
-        var loudnesses = BlockPowers(_lraBlockSize, _lraShape).Select(ToLufs).ToList().Where(l => l > AbsoluteGateLufs).ToList(); // ensure strictly higher the threshold
+        var loudnesses = BlockPowers(_lraBlockSize, _lraShape).Select(ToLufs).Where(l => l > AbsoluteGateLufs).ToList(); // ensure strictly higher the threshold
         if (loudnesses.Count < 2)
             return 0.0;
 
