@@ -162,9 +162,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var selected = new List<TrackViewModel>();
-        selected.AddRange(TrackList.SelectedItems.OfType<TrackViewModel>());
-        viewModel.SetSelection(selected.AsReadOnly());
+        viewModel.SetSelection([.. TrackList.SelectedItems.OfType<TrackViewModel>()]);
     }
 
     // While a job runs, closing would orphan the worker. Refuse and say why. Otherwise save the

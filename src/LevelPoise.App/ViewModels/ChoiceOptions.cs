@@ -1,3 +1,7 @@
+using LevelPoise.App.Localization;
+using LevelPoise.Core.Audio;
+using LevelPoise.Core.Planning;
+
 namespace LevelPoise.App.ViewModels;
 
 /// <summary>
@@ -12,36 +16,32 @@ public sealed record EnumOption<T>(T Value, string Label)
 /// <summary>The normalize modes, match scopes and output formats offered for choice.</summary>
 public static class ChoiceOptions
 {
-    public static IReadOnlyList<EnumOption<Core.Planning.NormalizeMode>> Modes() =>
+    public static IReadOnlyList<EnumOption<NormalizeMode>> Modes() =>
     [
-        new EnumOption<Core.Planning.NormalizeMode>(Core.Planning.NormalizeMode.TruePeak, Localization.LocalizationService.L("Mode_TruePeak")),
-        new EnumOption<Core.Planning.NormalizeMode>(Core.Planning.NormalizeMode.Lufs, Localization.LocalizationService.L("Mode_Lufs")),
+        new EnumOption<NormalizeMode>(NormalizeMode.TruePeak, LocalizationService.L("Mode_TruePeak")),
+        new EnumOption<NormalizeMode>(NormalizeMode.Lufs, LocalizationService.L("Mode_Lufs")),
     ];
 
-    public static IReadOnlyList<EnumOption<Core.Planning.MatchScope>> Scopes() =>
+    public static IReadOnlyList<EnumOption<MatchScope>> Scopes() =>
     [
-        new EnumOption<Core.Planning.MatchScope>(Core.Planning.MatchScope.Album, Localization.LocalizationService.L("Scope_Album")),
-        new EnumOption<Core.Planning.MatchScope>(Core.Planning.MatchScope.PerTrack, Localization.LocalizationService.L("Scope_PerTrack")),
+        new EnumOption<MatchScope>(MatchScope.Album, LocalizationService.L("Scope_Album")),
+        new EnumOption<MatchScope>(MatchScope.PerTrack, LocalizationService.L("Scope_PerTrack")),
     ];
 
-    public static IReadOnlyList<EnumOption<Core.Audio.AudioFormat>> OutputFormats()
+    public static IReadOnlyList<EnumOption<AudioFormat>> OutputFormats()
     {
-        var options = new List<EnumOption<Core.Audio.AudioFormat>>();
-        options.AddRange(
-            Core.Audio.AudioFormats.OutputFormats.Select(format => new EnumOption<Core.Audio.AudioFormat>(
-                format, FormatName(format))));
-        return options.AsReadOnly();
+        return [.. AudioFormats.OutputFormats.Select(format => new EnumOption<AudioFormat>(format, FormatName(format)))];
     }
 
     /// <summary>
     /// The format's own acronym, the same in every UI language.
     /// </summary>
-    public static string FormatName(Core.Audio.AudioFormat format) => format switch
+    public static string FormatName(AudioFormat format) => format switch
     {
-        Core.Audio.AudioFormat.Wav => "WAV",
-        Core.Audio.AudioFormat.Flac => "FLAC",
-        Core.Audio.AudioFormat.Alac => "ALAC",
-        Core.Audio.AudioFormat.Dsd => "DSD",
+        AudioFormat.Wav => "WAV",
+        AudioFormat.Flac => "FLAC",
+        AudioFormat.Alac => "ALAC",
+        AudioFormat.Dsd => "DSD",
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, null),
     };
 }

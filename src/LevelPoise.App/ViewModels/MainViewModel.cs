@@ -239,16 +239,14 @@ public sealed partial class MainViewModel : ObservableObject
     private void RemoveSelected()
     {
         // The selection is copied before Tracks is modified by the removal.
-        var selected = _selection.ToArray();
-        Remove(selected);
+        Remove(_selection.ToArray());
     }
 
     [RelayCommand(CanExecute = nameof(CanClear))]
     private void Clear()
     {
         // A snapshot is needed because Remove modifies Tracks while iterating.
-        var all = Tracks.ToArray();
-        Remove(all);
+        Remove(Tracks.ToArray());
     }
 
     [RelayCommand]
@@ -491,14 +489,13 @@ public sealed partial class MainViewModel : ObservableObject
             exports.Count(export => export?.Status == ExportStatus.Failed)));
         notes.AddRange(CountNote("Status_NoteTagsNotCopiedFormat",
             exports.Count(export => export?.TagFailed == true)));
-        var noteText = notes.ToArray();
-        return noteText.Length == 0
+        return notes.Count == 0
             ? LocalizationService.L("Status_ExportedFormat", written, directory)
             : LocalizationService.L(
                 "Status_ExportedWithNotesFormat",
                 written,
                 directory,
-                string.Join(LocalizationService.L("Status_NoteSeparator"), noteText));
+                string.Join(LocalizationService.L("Status_NoteSeparator"), notes));
     }
 
     private bool TryFindTools(out string ffmpeg, out string ffprobe)
@@ -774,13 +771,12 @@ public sealed partial class MainViewModel : ObservableObject
         notes.AddRange(CountNote("Status_NoteUnreadableFormat", result.Unreadable));
         notes.AddRange(CountNote("Status_NoteFoldersWithoutTracksFormat", result.FoldersWithoutTracks));
         notes.AddRange(CountNote("Status_NoteDuplicatesFormat", result.Duplicates));
-        var noteText = notes.ToArray();
-        return noteText.Length == 0
+        return notes.Count == 0
             ? LocalizationService.L("Status_LoadedFormat", result.Tracks.Count)
             : LocalizationService.L(
                 "Status_LoadedWithNotesFormat",
                 result.Tracks.Count,
-                string.Join(LocalizationService.L("Status_NoteSeparator"), noteText));
+                string.Join(LocalizationService.L("Status_NoteSeparator"), notes));
     }
 
     /// <summary>
